@@ -5,7 +5,6 @@ using System.Security.Principal;
 using Microsoft.Extensions.Logging;
 using PELDEBEX.Utils.Common;
 using PELDEBEX.ServerCluster.Core;
-using PELDEBEX.ServerCluster.Exception;
 using PELDEBEX.ServerCluster.Log;
 using PELDEBEX.ServerCluster.Message.Queue;
 using PELDEBEX.ServerCluster.Server;

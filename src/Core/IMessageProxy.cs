@@ -1,0 +1,7 @@
+namespace PELDEBEX.ServerCluster.Core
+{
+    public interface IMessageProxy
+    {
+        void SendMessageToClientMSMQ(MessageEventArgs clientMessage);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PELDEBEX.ServerCluster.Core
+{
+    public interface IMessageServer
+    {
+        string? AttachClient(IMessageReceiver messageReceiver);
+    }
+}

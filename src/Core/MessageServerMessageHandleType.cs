@@ -1,0 +1,11 @@
+namespace PELDEBEX.ServerCluster.Core
+{
+    public enum MessageServerMessageHandleType
+    {
+        Normal,
+        Failed,
+        HandleRes,
+        HandleEnd,
+        Retry
+    }
+}

@@ -1,0 +1,9 @@
+namespace PELDEBEX.ServerCluster.Core
+{
+    public enum ServerType
+    {
+        MessageServerInternal,
+        AppServer,
+        MailServer
+    }
+}

@@ -1,0 +1,9 @@
+namespace PELDEBEX.ServerCluster.Log
+{
+    public enum ServerLogName
+    {
+        MessageServer,
+        AppServer,
+        MailServer
+    }
+}

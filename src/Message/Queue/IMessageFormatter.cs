@@ -1,0 +1,6 @@
+namespace PELDEBEX.ServerCluster.Message.Queue
+{
+    public interface IMessageFormatter
+    {
+    }
+}

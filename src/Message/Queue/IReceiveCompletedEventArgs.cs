@@ -1,0 +1,9 @@
+using System;
+
+namespace PELDEBEX.ServerCluster.Message.Queue
+{
+    public interface IReceiveCompletedEventArgs
+    {
+        IAsyncResult AsyncResult { get; }
+    }
+}

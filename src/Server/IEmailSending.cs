@@ -1,0 +1,9 @@
+using PELDEBEX.ServerCluster.Core;
+
+namespace PELDEBEX.ServerCluster.Server
+{
+    public interface IEmailSending
+    {
+        void Send(MessageEventArgs messageEventArgs);
+    }
+}

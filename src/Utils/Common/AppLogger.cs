@@ -1,0 +1,18 @@
+using System;
+using Microsoft.Extensions.Logging;
+
+namespace PELDEBEX.Utils.Common
+{
+    /// <summary>
+    /// Loggers of one process-wide factory that writes to the console.
+    /// </summary>
+    public static class AppLogger
+    {
+        private static readonly ILoggerFactory Factory = LoggerFactory.Create(builder => builder.AddConsole());
+
+        public static ILogger CreateLogger(Type? type)
+        {
+            return Factory.CreateLogger(type?.FullName ?? nameof(AppLogger));
+        }
+    }
+}

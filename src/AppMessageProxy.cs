@@ -34,10 +34,9 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                 IMessage tmpMessage = _messageQueueFactory.CreateMessage();
                 tmpMessage.Formatter = (IMessageFormatter)_messageQueueFactory.CreateXmlMessageFormatter(new[] { typeof(string) });
                 tmpMessage.Label = clientMessage.MessageType.ToString();
+                tmpMessage.Body = clientMessage;
                 Logger.LogDebug($"Send message to client --> label = {tmpMessage.Label}");
-                // The message built above is not what gets sent: the event args are passed to Send
-                // directly, so the label and formatter set here do not travel with it.
-                _toPlayerMsmq.Send(clientMessage);
+                _toPlayerMsmq.Send(tmpMessage);
             }
             catch (Exception ex)
             {

@@ -50,8 +50,7 @@ namespace Stubs.MessageQueue
         /// </summary>
         public void Send(object obj)
         {
-            var message = obj as InProcessMessage ?? new InProcessMessage { Body = obj };
-            _store.Add(message.Written(message.Label));
+            Send(obj, (obj as InProcessMessage)?.Label ?? "");
         }
 
         public void Send(object obj, string label)

@@ -91,12 +91,11 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                     }
 
                     IList<Core.MessageEventArgs> publishingEvents;
-                    // The list is copied and cleared under the lock so Publish can keep adding
-                    // while the batch is delivered outside the lock.
+                    // The list is copied under the lock so Publish can keep adding while the batch
+                    // is delivered outside the lock; the batch leaves the list once delivered.
                     using (TimedLock.Lock(_publishLock))
                     {
                         publishingEvents = new List<Core.MessageEventArgs>(_pendingPublishEvents);
-                        _pendingPublishEvents.Clear();
                     }
 
                     beginDateTime = null;
@@ -104,6 +103,11 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                     {
                         _logger.LogInformation($"Publishing {publishingEvents.Count} events to server {_sessionId}");
                         MessageServer.SendMessage(_sessionId, publishingEvents);
+                        using (TimedLock.Lock(_publishLock))
+                        {
+                            foreach (Core.MessageEventArgs publishedEvent in publishingEvents)
+                                _pendingPublishEvents.Remove(publishedEvent);
+                        }
                     }
                 }
                 catch (ThreadAbortException exception)
@@ -118,7 +122,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                 {
                     _logger.LogError(exception, "Publish thread {Name} occurred exception", Thread.CurrentThread.Name);
                     // A short pause and a re-signal retry the pending messages without spinning;
-                    // nothing is lost because the list is cleared only after a successful copy.
+                    // nothing is lost because a batch leaves the list only after its delivery.
                     Thread.Sleep(TimeSpan.FromMilliseconds(100));
                     _publishedEvent.Set();
                 }

@@ -63,13 +63,16 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
             {
                 try
                 {
-                    // Reattaching the same session overwrites both map entries; the earlier
-                    // publisher is not stopped here.
+                    // Reattaching the same session replaces its receiver and keeps its running
+                    // publisher, so RemoveClient can still stop it.
                     GameServerReceiverMap[sessionId] = messageReceiver;
 
-                    var publisher = new EventPublishService(_localAppSettingsDao);
-                    publisher.Start(sessionId);
-                    GameServerPublisherMap[sessionId] = publisher;
+                    if (!GameServerPublisherMap.ContainsKey(sessionId))
+                    {
+                        var publisher = new EventPublishService(_localAppSettingsDao);
+                        publisher.Start(sessionId);
+                        GameServerPublisherMap[sessionId] = publisher;
+                    }
                 }
                 catch (Exception ex)
                 {

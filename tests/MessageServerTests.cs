@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using PELDEBEX.ServerCluster.Core;
 using PELDEBEX.ServerCluster.Message.Queue;
@@ -63,10 +66,18 @@ namespace PELDEBEX.ServerCluster.Message.Delegate.Tests
         public void RemovedClientGetsNothingMore()
         {
             string path = Queues.NewPath();
+            var server = new MessageServer(Queues.Factory, new Settings(), path);
             var receiver = new Receiver(Guid.NewGuid());
-            new MessageServer(Queues.Factory, new Settings(), path).AttachClient(receiver);
+            server.AttachClient(new Receiver(receiver.SessionId));
+            // A second attach of the session must leave no publisher thread that RemoveClient can't stop.
+            var publishers = (IDictionary<Guid, IEventPublishService>)typeof(MessageServer)
+                .GetField("GameServerPublisherMap", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+            var firstThread = (Thread)typeof(EventPublishService)
+                .GetField("_thread", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(publishers[receiver.SessionId]);
+            server.AttachClient(receiver);
 
             Assert.True(Task.Run(() => MessageServer.RemoveClient(receiver.SessionId)).Wait(TimeSpan.FromSeconds(10)));
+            Assert.True(firstThread.Join(TimeSpan.FromSeconds(10)));
             Queues.Send(path, new MessageEventArgs { SessionId = receiver.SessionId });
 
             Assert.False(receiver.Received.TryTake(out _, TimeSpan.FromSeconds(3)));

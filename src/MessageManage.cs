@@ -36,7 +36,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                 // restart.
                 _failedQueue.DefaultPropertiesToSend.Recoverable = true;
 
-                _failedQueue.ReceiveCompleted += PocessFailedQueue;
+                _failedQueue.ReceiveCompleted += ProcessFailedQueue;
                 _failedQueue.BeginReceive();
             }
             catch (Exception ex)
@@ -45,7 +45,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
             }
         }
 
-        private void PocessFailedQueue(object sender, IReceiveCompletedEventArgs e)
+        private void ProcessFailedQueue(object sender, IReceiveCompletedEventArgs e)
         {
             try
             {

@@ -19,13 +19,13 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
         private static readonly ILogger _logger = AppLogger
                                                   .CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
 
-        private readonly TimeSpan _errorlogtimespan;
+        private readonly TimeSpan _errorLogTimeSpan;
         private readonly IMessageProxy _appServerMessage;
         private readonly IEmailSending _emailSending;
         private readonly IMessageServerInternal _messageServerInternal;
-        private readonly ServerType    _toServertype;
+        private readonly ServerType    _toServerType;
 
-        private DateTime _laterrortime;
+        private DateTime _lastErrorTime;
 
         private IMessageQueue _queue;
 
@@ -43,8 +43,8 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
             IMessageProxy           appServerMessage)
         {
             // Minimum gap between throttled error log entries.
-            _errorlogtimespan     = new TimeSpan(0, 3, 0);
-            _laterrortime         = DateTime.UtcNow;
+            _errorLogTimeSpan     = new TimeSpan(0, 3, 0);
+            _lastErrorTime        = DateTime.UtcNow;
             _messageServerInternal = messageServerInternal;
             _emailSending          = emailSending;
             _appServerMessage      = appServerMessage;
@@ -57,7 +57,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
             try
             {
                 MessageQueueFactory = messageQueueFactory;
-                _toServertype = toServerType;
+                _toServerType = toServerType;
 
                 _queue = MessageQueueFactory.SafeCreate(msmqPath);
 
@@ -155,7 +155,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
 
         #region Private Methods
 
-        private void MessageQueue_ReceiveCompleted(object e, IReceiveCompletedEventArgs o)
+        private void MessageQueue_ReceiveCompleted(object sender, IReceiveCompletedEventArgs e)
         {
             _logger.LogDebug("ProcessMessage");
             MessageEventArgs messageEventArgs = null;
@@ -165,10 +165,10 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
             {
                 // The sender is the queue that raised the event. The formatter's target types are
                 // set on every receive so that Body deserializes as MessageEventArgs.
-                _queue = (IMessageQueue) e;
+                _queue = (IMessageQueue) sender;
                 ((IXmlMessageFormatter)_queue.Formatter).TargetTypes = new[] {typeof(MessageEventArgs)};
 
-                messageRec = _queue.EndReceive(o.AsyncResult);
+                messageRec = _queue.EndReceive(e.AsyncResult);
 
                 // A null message is logged and skipped; the finally block still arms the next
                 // receive.
@@ -180,10 +180,10 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                 }
                 messageEventArgs = (MessageEventArgs) messageRec.Body;
 
-                _logger.LogDebug("toServerType: {_toServertype}", _toServertype);
+                _logger.LogDebug("toServerType: {_toServerType}", _toServerType);
 
                 // メッセージフィルターの追加 不必要なメッセージの対応
-                if(_toServertype == ServerType.MessageServerInternal)
+                if(_toServerType == ServerType.MessageServerInternal)
                 {
                     if(_messageServerInternal != null)
                     {
@@ -202,7 +202,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                         }
                     }
                 }
-                if(_toServertype == ServerType.AppServer)
+                if(_toServerType == ServerType.AppServer)
                 {
                     // メッセージフィルターの追加 不必要なメッセージの対応
                     if(MessageManage.IfFilterUselessMessage(messageEventArgs)) { return; }
@@ -213,7 +213,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                     }
                 }
 
-                if(_toServertype == ServerType.MailServer)
+                if(_toServerType == ServerType.MailServer)
                 {
                     _emailSending?.Send(messageEventArgs);
                 }
@@ -223,13 +223,13 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                 _logger.LogError(ex, "");
 
                 // The error with the server type is logged at most once every three minutes. Since
-                // _laterrortime starts at construction time, the first such entry can only appear
+                // _lastErrorTime starts at construction time, the first such entry can only appear
                 // three minutes after start.
-                if(DateTime.UtcNow.Subtract(_laterrortime) > _errorlogtimespan)
+                if(DateTime.UtcNow.Subtract(_lastErrorTime) > _errorLogTimeSpan)
                 {
-                    _laterrortime = DateTime.UtcNow;
+                    _lastErrorTime = DateTime.UtcNow;
 
-                    _logger.LogError(ex, "ProcessMessage::toServerType:{_toServertype}", _toServertype);
+                    _logger.LogError(ex, "ProcessMessage::toServerType:{_toServerType}", _toServerType);
                 }
 
                 try
@@ -243,12 +243,12 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                         // A failed AppServer delivery is requeued as HandleEnd. For the internal
                         // message server, anything other than HandleRes becomes Retry, while
                         // HandleRes keeps its type.
-                        if(_toServertype == ServerType.AppServer)
+                        if(_toServerType == ServerType.AppServer)
                         {
                             // 処理終了を受信したため処理終了にする。
                             messageEventArgs.HandleType = MessageServerMessageHandleType.HandleEnd;
                         }
-                        else if(_toServertype == ServerType.MessageServerInternal)
+                        else if(_toServerType == ServerType.MessageServerInternal)
                         {
                             if(messageEventArgs.HandleType != MessageServerMessageHandleType.HandleRes)
                             {

@@ -32,7 +32,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
             try
             {
                 IMessage tmpMessage = _messageQueueFactory.CreateMessage();
-                tmpMessage.Formatter = (IMessageFormatter)_messageQueueFactory.CreateXmlMessageFormatter(new[] { typeof(string) });
+                tmpMessage.Formatter = _messageQueueFactory.CreateXmlMessageFormatter(new[] { typeof(string) });
                 tmpMessage.Label = clientMessage.MessageType.ToString();
                 tmpMessage.Body = clientMessage;
                 Logger.LogDebug($"Send message to client --> label = {tmpMessage.Label}");

@@ -140,11 +140,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                 }
             }
 
-            var clientMessages = JsonUtils.ToJson(messageEventArgsList.Select(e =>
-            {
-                var clientMessage = new ClientEventArgs(e);
-                return clientMessage;
-            }).ToList());
+            var clientMessages = JsonUtils.ToJson(messageEventArgsList.Select(e => new ClientEventArgs(e)).ToList());
 
             Logger.LogInformation($"Send {messageEventArgsList.Count} events to client session {sessionId}");
             // Delivery runs on the thread pool, so the publish thread does not wait for the remote
@@ -200,7 +196,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                 }
                 // The formatter has to be set before Body is read, or the body cannot be
                 // deserialized as MessageEventArgs.
-                message.Formatter = (IMessageFormatter)_messageQueueFactory.CreateXmlMessageFormatter(new[] { typeof(MessageEventArgs) });
+                message.Formatter = _messageQueueFactory.CreateXmlMessageFormatter(new[] { typeof(MessageEventArgs) });
 
                 SendMessage((MessageEventArgs)message.Body);
             }

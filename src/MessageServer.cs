@@ -36,7 +36,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
         /// </summary>
         private static readonly TimeSpan LockTimeout = new TimeSpan(0, 0, 20);
 
-        private IMessageQueue QpubServer { get; set; }
+        private IMessageQueue ServerQueue { get; set; }
         private readonly IMessageQueueFactory _messageQueueFactory;
         private readonly ILocalAppSettingsDao _localAppSettingsDao;
 
@@ -44,9 +44,9 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
         {
             _localAppSettingsDao = localAppSettingsDao;
             _messageQueueFactory = messageQueueFactory;
-            QpubServer = messageQueueFactory.SafeCreate(msmqPath);
-            QpubServer.ReceiveCompleted += Arrived;
-            QpubServer.BeginReceive();
+            ServerQueue = messageQueueFactory.SafeCreate(msmqPath);
+            ServerQueue.ReceiveCompleted += Arrived;
+            ServerQueue.BeginReceive();
         }
 
         public override object? InitializeLifetimeService()
@@ -187,11 +187,11 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
             {
                 // Re-taken from the event sender so the finally block restarts receiving on that
                 // queue.
-                QpubServer = (IMessageQueue)source;
-                IMessage? message = QpubServer.EndReceive(asyncReceive.AsyncResult);
+                ServerQueue = (IMessageQueue)source;
+                IMessage? message = ServerQueue.EndReceive(asyncReceive.AsyncResult);
                 if (message is null)
                 {
-                    Logger.LogWarning("The queue message is null, path = {0}", QpubServer.Path);
+                    Logger.LogWarning("The queue message is null, path = {0}", ServerQueue.Path);
                     return;
                 }
                 // The formatter has to be set before Body is read, or the body cannot be
@@ -206,7 +206,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
             }
             finally
             {
-                QpubServer.BeginReceive();
+                ServerQueue.BeginReceive();
             }
         }
     }

@@ -14,7 +14,7 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
     public class EventPublishService : IEventPublishService
     {
         private readonly ILogger _logger;
-        private readonly IList<Core.MessageEventArgs> _pendingPublishEvents;
+        private readonly List<Core.MessageEventArgs> _pendingPublishEvents;
         private Thread? _thread;
         private readonly object _publishLock;
         private readonly EventWaitHandle _publishedEvent;
@@ -103,10 +103,10 @@ namespace PELDEBEX.ServerCluster.Message.Delegate
                     {
                         _logger.LogInformation($"Publishing {publishingEvents.Count} events to server {_sessionId}");
                         MessageServer.SendMessage(_sessionId, publishingEvents);
+                        // Publish only appends, so the delivered batch is still the list's head.
                         using (TimedLock.Lock(_publishLock))
                         {
-                            foreach (Core.MessageEventArgs publishedEvent in publishingEvents)
-                                _pendingPublishEvents.Remove(publishedEvent);
+                            _pendingPublishEvents.RemoveRange(0, publishingEvents.Count);
                         }
                     }
                 }
